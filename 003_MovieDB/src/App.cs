@@ -1,0 +1,6 @@
+namespace MovieDB
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
