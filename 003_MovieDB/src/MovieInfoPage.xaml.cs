@@ -45,12 +45,12 @@ namespace MovieDB
             MovieInfoYear.Text = movie.Year.ToString();
             MovieInfoDirector.Text = movie.Director;
             MovieInfoFormat.Text = movie.Format.ToString();
-            MovieInfoGenre.Text = Library.Utilities.MakeString(movie.Genre);
+            MovieInfoGenre.Text = Utilities.MakeString(movie.Genre);
             MovieInfoLength.Text = movie.Length.ToString() + " minutes";
             MovieInfoLocation.Text = movie.Location;
             MovieInfoTitle.Text = movie.Title;
             MovieInfoLanguage.Text = movie.Language;
-            MovieInfoTopCast.Text = Library.Utilities.MakeString(movie.TopCast);
+            MovieInfoTopCast.Text = Utilities.MakeString(movie.TopCast);
             MovieInfoVersion.Text = movie.Version.GetDescription();
             MovieInfoNotes.Text = movie.Notes;
             MovieInfoSynopsis.Text = movie.Synopsis;
