@@ -550,8 +550,7 @@ namespace GarneVio
                 programInfo.IsMovie = true;
             }
 
-            // Genres is null when the program has no genres list, and this check would then throw.
-            // Confirm the default of Genres before relying on it.
+            // Genres starts as an empty list, so a program without genres is checked here too.
             if (string.Equals(episode.audience, "Children", StringComparison.OrdinalIgnoreCase) ||
                 programInfo.Genres.Contains("children", StringComparer.OrdinalIgnoreCase))
             {
