@@ -11,7 +11,8 @@ using MediaBrowser.Common.Configuration;
 using MediaBrowser.Model.Plugins;
 using MediaBrowser.Model.Serialization;
 
-namespace MediaBrowser.Common { }
+// Namespaces that the plug-ins import and need nothing from hold only a marker, so that they exist.
+namespace MediaBrowser.Common { internal static class NamespaceMarker { } }
 
 namespace MediaBrowser.Common.Configuration
 {

@@ -13,11 +13,12 @@ using MediaBrowser.Model.Globalization;
 using MediaBrowser.Model.LiveTv;
 using MediaBrowser.Model.Providers;
 
-namespace MediaBrowser.Controller.Dto { }
-namespace MediaBrowser.Controller.Entities.Audio { }
-namespace MediaBrowser.Controller.Entities.Movies { }
-namespace MediaBrowser.Controller.Playlists { }
-namespace MediaBrowser.Controller.Providers { }
+// Namespaces that the plug-ins import and need nothing from hold only a marker, so that they exist.
+namespace MediaBrowser.Controller.Dto { internal static class NamespaceMarker { } }
+namespace MediaBrowser.Controller.Entities.Audio { internal static class NamespaceMarker { } }
+namespace MediaBrowser.Controller.Entities.Movies { internal static class NamespaceMarker { } }
+namespace MediaBrowser.Controller.Playlists { internal static class NamespaceMarker { } }
+namespace MediaBrowser.Controller.Providers { internal static class NamespaceMarker { } }
 
 namespace MediaBrowser.Controller
 {

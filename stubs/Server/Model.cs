@@ -6,9 +6,10 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace MediaBrowser.Model.Activity { }
-namespace MediaBrowser.Model.Querying { }
-namespace MediaBrowser.Model.Net { }
+// Namespaces that the plug-ins import and need nothing from hold only a marker, so that they exist.
+namespace MediaBrowser.Model.Activity { internal static class NamespaceMarker { } }
+namespace MediaBrowser.Model.Querying { internal static class NamespaceMarker { } }
+namespace MediaBrowser.Model.Net { internal static class NamespaceMarker { } }
 
 namespace MediaBrowser.Model.Drawing
 {

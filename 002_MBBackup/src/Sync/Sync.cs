@@ -104,8 +104,8 @@ namespace MBBackup.Sync
         }
 
         /// <summary>
-        /// Ignore and extension filters apply only to new source files and folders; changed files
-        /// are always recopied and destination-only files are deleted without filtering.
+        /// Ignore filters apply only to new source files and folders; the extension limit applies
+        /// to changed files too. Destination-only files are deleted without filtering.
         /// </summary>
         public void SyncDirectories(string source, string destination, bool recursive, string[] ignoreFileNames, string[] ignoreSubfolderNames, string[] limitToFileExtensions, bool deleteRightOnlyFiles, bool throwExceptions, CancellationToken cancellationToken)
         {
@@ -147,6 +147,11 @@ namespace MBBackup.Sync
 
             foreach (var item in results.ChangedFiles)
             {
+                if (limitToFileExtensions.Length > 0 && !limitToFileExtensions.Contains(item.Item1.Extension ?? string.Empty, StringComparer.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Changed files overwrite the destination path found by the diff, whose folder
