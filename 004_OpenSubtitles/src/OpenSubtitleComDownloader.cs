@@ -624,6 +624,7 @@ namespace OpenSubtitles
             // Throttling
             await CheckRateLimit(allowedRequestFrequencyMs, requestOptions.CancellationToken).ConfigureAwait(false);
 
+            var mappedFromBody = false;
             try
             {
                 // The content is buffered so that the body can still be read after the status is
@@ -639,13 +640,14 @@ namespace OpenSubtitles
                     _logger.Error("{0} {1} Response from {2}", iStatusCode, stStatusCode, requestOptions.Url);
 
                     // OnErrorCode always throws, so a response with status 400 or above is never
-                    // returned. That exception is an HttpException and is caught below, where
-                    // OnHttpException maps it a second time with a null body.
+                    // returned. Its exception is already mapped from the body, so the catch below
+                    // lets it pass instead of mapping it again without the body.
+                    mappedFromBody = true;
                     await OnErrorCode(stStatusCode, response);
                 }
                 return response;
             }
-            catch (HttpException ex)
+            catch (HttpException ex) when (!mappedFromBody)
             {
                 if (ex.StatusCode.HasValue)
                 {
