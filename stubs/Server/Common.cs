@@ -159,8 +159,6 @@ namespace MediaBrowser.Common.Net
 
         public HttpStatusCode StatusCode { get; set; }
 
-        public string ContentType { get; set; }
-
         public void Dispose()
         {
             Content?.Dispose();

@@ -15,7 +15,6 @@ namespace MediaBrowser.Model.Drawing
 {
     public enum ImageFormat
     {
-        Jpg,
         Png
     }
 }
@@ -54,8 +53,6 @@ namespace MediaBrowser.Model.Entities
     public enum MetadataProviders
     {
         Imdb,
-        Tmdb,
-        Tvdb,
         Zap2It
     }
 
@@ -120,8 +117,6 @@ namespace MediaBrowser.Model.Globalization
 {
     public class CountryInfo
     {
-        public string Name { get; set; }
-        public string TwoLetterISORegionName { get; set; }
         public string ThreeLetterISORegionName { get; set; }
     }
 
@@ -155,7 +150,6 @@ namespace MediaBrowser.Model.LiveTv
 
     public enum ProgramAudio
     {
-        Mono,
         Stereo,
         DolbyDigital,
         Atmos
@@ -168,7 +162,6 @@ namespace MediaBrowser.Model.Logging
     {
         Debug,
         Info,
-        Warn,
         Error
     }
 

@@ -2,7 +2,6 @@
 // server's own (logging, HTTP, JSON and XML, files, paths, host, users, notifications, countries,
 // encryption, billing). Not the server itself.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -41,7 +40,7 @@ namespace StandIn
 
         public ILogger GetLogger(string name) => new ConsoleLogger(name);
 
-        public virtual void Log(LogSeverity severity, string message, params object[] paramList)
+        public void Log(LogSeverity severity, string message, params object[] paramList)
         {
             Console.WriteLine("{0} {1}: {2}", severity, _name, paramList.Length == 0 ? message : string.Format(CultureInfo.InvariantCulture, message, paramList));
         }
@@ -107,8 +106,7 @@ namespace StandIn
             return new HttpResponseInfo
             {
                 Content = content,
-                StatusCode = response.StatusCode,
-                ContentType = response.Content.Headers.ContentType?.MediaType
+                StatusCode = response.StatusCode
             };
         }
 
@@ -347,12 +345,7 @@ namespace StandIn
                     || string.Equals(r.ThreeLetterISORegionName, name, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(r.EnglishName, name, StringComparison.OrdinalIgnoreCase));
 
-            return region == null ? null : new CountryInfo
-            {
-                Name = region.EnglishName,
-                TwoLetterISORegionName = region.TwoLetterISORegionName,
-                ThreeLetterISORegionName = region.ThreeLetterISORegionName
-            };
+            return region == null ? null : new CountryInfo { ThreeLetterISORegionName = region.ThreeLetterISORegionName };
         }
     }
 
