@@ -114,10 +114,10 @@ namespace StandIn
         {
             foreach (var pair in (Environment.GetEnvironmentVariable("STUB_REDIRECTS") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries))
             {
-                var parts = pair.Split('=', 2);
-                if (parts.Length == 2 && url.StartsWith(parts[0].Trim(), StringComparison.OrdinalIgnoreCase))
+                var parts = pair.Split('=', 2, StringSplitOptions.TrimEntries);
+                if (parts.Length == 2 && url.StartsWith(parts[0], StringComparison.OrdinalIgnoreCase))
                 {
-                    return parts[1].Trim().TrimEnd('/') + url.Substring(parts[0].Trim().Length);
+                    return parts[1].TrimEnd('/') + url.Substring(parts[0].Length);
                 }
             }
 
@@ -262,6 +262,7 @@ namespace StandIn
     public class UserStore : IUserManager, IUserDataManager
     {
         private readonly string _file;
+        private readonly JsonSerializer _json = new JsonSerializer();
 
         public UserStore(IServerApplicationPaths paths)
         {
@@ -300,12 +301,12 @@ namespace StandIn
             Save(users);
         }
 
-        private List<StoredUser> Load() => File.Exists(_file) ? JsonConvert.DeserializeObject<List<StoredUser>>(File.ReadAllText(_file)) : new List<StoredUser>();
+        private List<StoredUser> Load() => _json.DeserializeFromFile<List<StoredUser>>(_file) ?? new List<StoredUser>();
 
         private void Save(List<StoredUser> users)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_file));
-            File.WriteAllText(_file, JsonConvert.SerializeObject(users, Formatting.Indented));
+            _json.SerializeToFile(users, _file);
         }
     }
 
