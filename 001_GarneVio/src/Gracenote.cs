@@ -292,11 +292,11 @@ namespace GarneVio
 
         /// <summary>
         /// Uses only the date, with the time forced to midnight UTC. For example, 2024-03-05 at
-        /// 18:30 becomes "2024-03-05T00:00Z". The format call uses the current culture.
+        /// 18:30 becomes "2024-03-05T00:00Z". The format call uses the invariant culture.
         /// </summary>
         private string FormatDate(DateTimeOffset date)
         {
-            return date.ToString("yyyy-MM-dd") + "T00:00Z";
+            return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T00:00Z";
         }
 
         public async Task<List<ProgramInfo>> GetProgramsAsync(ListingsProviderInfo info, string channelId, DateTimeOffset startDateUtc, DateTimeOffset endDateUtc, CancellationToken cancellationToken)
@@ -594,10 +594,10 @@ namespace GarneVio
                         programInfo.ProductionYear = episode.releaseYear;
                     }
 
-                    // The original air date is parsed with the current culture, and a value that
+                    // The original air date is parsed with the invariant culture, and a value that
                     // cannot be parsed throws. When no release year is given, the air date's year
                     // fills ProductionYear.
-                    programInfo.OriginalAirDate = DateTimeOffset.Parse(episode.origAirDate);
+                    programInfo.OriginalAirDate = DateTimeOffset.Parse(episode.origAirDate, CultureInfo.InvariantCulture);
 
                     if (!programInfo.ProductionYear.HasValue)
                     {

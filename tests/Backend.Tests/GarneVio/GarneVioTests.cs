@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -155,6 +156,19 @@ namespace Backend.Tests.GarneVio
             var kids = programs[2];
             Assert.Empty(kids.Genres);
             Assert.True(kids.IsKids && kids.IsSeries && kids.IsRepeat);
+
+            // Under a culture with another calendar the window is still asked in Gregorian dates.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(3, (await Programs("USA-OTA-90210", "20001")).Count);
+                Assert.Contains("&startDateTime=2026-01-05T00:00Z&endDateTime=2026-01-06T00:00Z", _http.Requests.Last().Url);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
