@@ -512,6 +512,7 @@ namespace MBBackup
             // Databases are not replaced while the server is running. Setting this flag defers the
             // .db copy to OnAppHostDisposed, which runs during the restart or shutdown below.
             _updateDatabasesOnShutdown = true;
+            _restoredBackupFolder = backupFolder;
 
             _logger.Info("Restore complete.");
 
@@ -577,8 +578,9 @@ namespace MBBackup
         }
 
         private bool _updateDatabasesOnShutdown;
+        private string _restoredBackupFolder;
         /// <summary>
-        /// Runs as the host is disposed after a restore. It copies only .db files from the full
+        /// Runs as the host is disposed after a restore. It copies only .db files from the restored
         /// backup's data folder into DataPath, so the databases are replaced once the server has
         /// stopped.
         /// </summary>
@@ -597,7 +599,7 @@ namespace MBBackup
 
             // Both exclude lists are empty, and the ".db" list limits the sync to database files.
             sync.SyncDirectories(
-                System.IO.Path.Combine(Plugin.Instance.Configuration.BackupDirectory, FullBackupFolderName, "data"),
+                System.IO.Path.Combine(_restoredBackupFolder, "data"),
                 dataDirectory,
                 false,
                 new string[] { }, 

@@ -24,7 +24,8 @@ namespace MBBackup.Sync
 
         /// <summary>
         /// Left is the source and right the destination; a missing root yields an empty side, so
-        /// every entry on the other side comes back as one-sided.
+        /// every entry on the other side comes back as one-sided. A root that cannot be listed
+        /// throws.
         /// </summary>
         public FolderDiffResults DiffFolders(string leftRoot, string rightRoot, bool recursive)
         {
@@ -82,15 +83,15 @@ namespace MBBackup.Sync
         }
 
         /// <summary>
-        /// Keys are the full name with the root prefix cut off, so a root given with or without a
-        /// trailing separator changes every key and how it joins back on.
+        /// Keys are the full name with the root prefix cut off, less any trailing separator of the
+        /// root, so every key starts with a separator whether or not the root ends in one.
         /// </summary>
         private void GetRelativePathsOfAllFiles(string rootFolder, bool recursive, Dictionary<string, FileSystemMetadata> files, Dictionary<string, FileSystemMetadata> folders)
         {
             try
             {
                 var metadataArray = FileSystem.GetFileSystemEntries(rootFolder, recursive).ToArray();
-                var count = rootFolder.Length;
+                var count = rootFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length;
 
                 foreach (var metadata in metadataArray)
                 {
@@ -113,7 +114,10 @@ namespace MBBackup.Sync
             }
             catch (Exception ex)
             {
+                // A side that cannot be listed is not taken as empty, which would delete every
+                // entry of the other side.
                 Logger.ErrorException("Error getting file contents of {0}", ex, rootFolder);
+                throw;
             }
         }
     }

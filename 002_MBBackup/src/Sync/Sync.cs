@@ -104,6 +104,17 @@ namespace MBBackup.Sync
         }
 
         /// <summary>
+        /// True when a folder above the entry, in its path relative to the root, is ignored by
+        /// name, so nothing inside an ignored new folder is copied.
+        /// </summary>
+        private bool IsInIgnoredFolder(string relativePath, string[] ignoreSubfolderNames)
+        {
+            var names = relativePath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+
+            return names.Take(names.Length - 1).Any(name => ignoreSubfolderNames.Contains(name, StringComparer.OrdinalIgnoreCase) || IgnoreFolders.ContainsKey(name));
+        }
+
+        /// <summary>
         /// Ignore filters apply only to new source files and folders; the extension limit applies
         /// to changed files too. Destination-only files are deleted without filtering.
         /// </summary>
@@ -123,7 +134,7 @@ namespace MBBackup.Sync
 
             foreach (var sourceFile in results.LeftOnlyFiles)
             {
-                if (IgnoreFile(sourceFile.Item2.Name, ignoreFileNames))
+                if (IgnoreFile(sourceFile.Item2.Name, ignoreFileNames) || IsInIgnoredFolder(sourceFile.Item1, ignoreSubfolderNames))
                 {
                     continue;
                 }
@@ -170,7 +181,7 @@ namespace MBBackup.Sync
                         continue;
                     }
 
-                    if (IgnoreFolders.ContainsKey(item.Item2.Name))
+                    if (IgnoreFolders.ContainsKey(item.Item2.Name) || IsInIgnoredFolder(item.Item1, ignoreSubfolderNames))
                     {
                         continue;
                     }
@@ -179,9 +190,8 @@ namespace MBBackup.Sync
 
                     var targetFile = MakeFullPath(destination, item.Item1);
 
-                    // Copies the whole subtree, since the diff reports only the topmost new folder
-                    // of a branch.
-                    TryCopyDirectory(item.Item2.FullName, targetFile, ignoreFileNames, throwExceptions);
+                    // Copies the whole subtree, less its ignored folders.
+                    TryCopyDirectory(item.Item2.FullName, targetFile, ignoreFileNames, ignoreSubfolderNames, throwExceptions);
                 }
             }
 
@@ -227,13 +237,13 @@ namespace MBBackup.Sync
             }
         }
 
-        private bool TryCopyDirectory(string source, string destination, string[] ignoreFileNames, bool throwExceptions)
+        private bool TryCopyDirectory(string source, string destination, string[] ignoreFileNames, string[] ignoreSubfolderNames, bool throwExceptions)
         {
             Logger.Log(LogLevel, "TryCopyDirectory {0} to {1}", source, destination);
 
             try
             {
-                CopyAll(source, destination, ignoreFileNames, throwExceptions);
+                CopyAll(source, destination, ignoreFileNames, ignoreSubfolderNames, throwExceptions);
                 return true;
             }
             catch (Exception ex)
@@ -248,10 +258,9 @@ namespace MBBackup.Sync
         }
 
         /// <summary>
-        /// Copies files before descending into subfolders; ignore rules here check file names only,
-        /// never folder names.
+        /// Copies files before descending into subfolders; ignored folders are not descended into.
         /// </summary>
-        private void CopyAll(string source, string target, string[] ignoreFileNames, bool throwExceptions)
+        private void CopyAll(string source, string target, string[] ignoreFileNames, string[] ignoreSubfolderNames, bool throwExceptions)
         {
             // A failed create is logged and the copy still goes on, so each file copy then fails
             // on its own.
@@ -276,9 +285,9 @@ namespace MBBackup.Sync
 
             foreach (var sourceDirectory in files)
             {
-                if (sourceDirectory.IsDirectory)
+                if (sourceDirectory.IsDirectory && !ignoreSubfolderNames.Contains(sourceDirectory.Name, StringComparer.OrdinalIgnoreCase) && !IgnoreFolders.ContainsKey(sourceDirectory.Name))
                 {
-                   CopyAll(sourceDirectory.FullName, Path.Combine(target, sourceDirectory.Name), ignoreFileNames, throwExceptions);
+                   CopyAll(sourceDirectory.FullName, Path.Combine(target, sourceDirectory.Name), ignoreFileNames, ignoreSubfolderNames, throwExceptions);
                 }
             }
         }

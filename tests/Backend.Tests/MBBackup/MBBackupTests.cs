@@ -185,6 +185,12 @@ namespace Backend.Tests.MBBackup
             await _api.Post(new RestoreFromBackup { UseFiles = "embyserver-backup-full" });
             Assert.Equal("device-1", File.ReadAllText(Path.Combine(_paths.DataPath, "device.txt")));
 
+            // A light backup's databases come back from its own folder.
+            Write(_plugin.Configuration.BackupDirectory, "light-1/backupinfo.json", "{\"CanRestore\":true}");
+            Write(_plugin.Configuration.BackupDirectory, "light-1/data/library.db", "library-light");
+            await _api.Post(new RestoreFromBackup { UseFiles = "light-1" });
+            Assert.Equal("library-light", File.ReadAllText(Path.Combine(_paths.DataPath, "library.db")));
+
             await Assert.ThrowsAsync<ResourceNotFoundException>(() => _api.Post(new RestoreFromBackup { UseFiles = "no-such-backup" }));
         }
 

@@ -66,6 +66,12 @@ namespace Backend.Tests.MBBackup
             Assert.False(File.Exists(Target("old.txt")));
             Assert.False(Directory.Exists(Target("old")));
             Assert.True(File.Exists(Target("a.txt")));
+
+            // A source root with a trailing separator still lines up with the target's files.
+            Write(_source, "b.txt", "b");
+            _sync.SyncDirectories(_source + Path.DirectorySeparatorChar, _target, true, CancellationToken.None);
+            Assert.True(File.Exists(Target("a.txt")));
+            Assert.True(File.Exists(Target("b.txt")));
         }
 
         [Fact]
@@ -83,6 +89,7 @@ namespace Backend.Tests.MBBackup
             Assert.False(File.Exists(Target("auto_poster.jpg")));
             Assert.False(File.Exists(Target("sub/auto_poster_2.jpg")));
             Assert.False(File.Exists(Target(".DS_Store")));
+            Assert.False(Directory.Exists(Target("sub/imagecache")));
         }
 
         [Fact]
