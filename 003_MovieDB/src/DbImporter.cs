@@ -82,9 +82,10 @@ namespace MovieDB
             }
             catch (System.Exception e)
             {
-                // The error is shown here, not rethrown. The list returned then holds only the
-                // rows read before the failure, and the callers' catch never sees read errors.
+                // The error is shown here and rethrown, so the callers' catch stops the import
+                // instead of going on with the rows read before the failure.
                 MessageBox.Show(e.Message, "Error");
+                throw;
             }
             finally
             {

@@ -71,8 +71,12 @@ namespace MovieDB
                 }
                 catch (Exception ex)
                 {
-                    tabControl1.SelectedIndex = 0;
-                    MessageBox.Show(ex.Message, "Error");
+                    // This runs on the worker thread, so the page is changed through its dispatcher.
+                    Dispatcher.Invoke(() =>
+                    {
+                        tabControl1.SelectedIndex = 0;
+                        MessageBox.Show(ex.Message, "Error");
+                    });
                     return null;
                 }
             });
@@ -81,9 +85,15 @@ namespace MovieDB
             {
                 if (ant.Exception != null)
                 {
-                    throw ant.Exception;
+                    tabControl1.SelectedIndex = 0;
+                    MessageBox.Show(ant.Exception.InnerException.Message, "Error");
+                    return;
                 }
                 reply = ant.Result;
+                if (reply == null)
+                {
+                    return;
+                }
                 FillResultBox(reply);
                 tabControl1.SelectedIndex = 2;
             }, scheduler);

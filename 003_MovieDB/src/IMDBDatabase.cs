@@ -177,7 +177,7 @@ namespace MovieDB
                 foreach( Match match in res )
                 {
                     //get cover url
-                    string coverpattern1 = @"ia\.media.*?\.jpg\""";
+                    string coverpattern1 = @"ia\.media.*?\.jpg(?="")";
                     var match1 = Regex.Match( match.Value, coverpattern1 );
 
                     string coverurl1 = match1.Value;

@@ -103,19 +103,18 @@ namespace MovieDB
         }
 
         /// <summary>
-        /// GetFields returns public fields only. Members declared as properties, which is all of
-        /// this class's data, are not listed.
+        /// Lists each public property as "Name = value" on a line of its own.
         /// </summary>
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
             var mytype = GetType();
-            var fields = mytype.GetFields();
+            var fields = mytype.GetProperties();
             foreach (var field in fields)
             {
                 sb.Append(field.Name);
                 sb.Append(" = ");
-                if (field.FieldType == typeof(List<string>))
+                if (field.PropertyType == typeof(List<string>))
                 {
                     var list = field.GetValue(this) as List<string>;
 

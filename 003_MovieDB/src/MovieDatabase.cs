@@ -227,10 +227,12 @@ namespace MovieDB
             //save jpg
             var fullfilename = Path.Combine( imageFolder, name );
             
-            var wc = new WebClient();
-            // This blocks until the download ends, and errors propagate to the caller. On failure
-            // CoverImage is left unchanged.
-            wc.DownloadFile( movie.CoverImageUrl, fullfilename );
+            using( var wc = new WebClient() )
+            {
+                // This blocks until the download ends, and errors propagate to the caller. On
+                // failure CoverImage is left unchanged.
+                wc.DownloadFile( movie.CoverImageUrl, fullfilename );
+            }
 
             movie.CoverImage = name;
         }
@@ -279,6 +281,9 @@ namespace MovieDB
 
         internal void ReplaceMovie( Movie OriginalMovie, Movie NewMovie )
         {
+            // The new cover is fetched first, so a failed download leaves the original in place.
+            SaveCoverImage(ref NewMovie);
+
             // If the original is not in the list, the new movie is simply added.
             if( Movies.Contains( OriginalMovie ) )
             {
@@ -291,7 +296,6 @@ namespace MovieDB
                 Movies.Remove( OriginalMovie );
             }
 
-            SaveCoverImage(ref NewMovie);
             Movies.Add( NewMovie );
             Save();
         }

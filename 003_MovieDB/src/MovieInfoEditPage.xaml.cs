@@ -62,7 +62,7 @@ namespace MovieDB
             this.MovieInfoNotes.Text = this.movie.Notes;
             this.MovieInfoSynopsis.Text = this.movie.Synopsis;
             this.MovieInfoURL.Text = this.movie.ImdbUrl;
-            if (this.movie.IsSubtitled) this.MovieInfoSubtitled.IsChecked = true;
+            this.MovieInfoSubtitled.IsChecked = this.movie.IsSubtitled;
 
             LoadCovers();
         }
@@ -105,7 +105,9 @@ namespace MovieDB
                 if (this.movie.ImdbUrl.IndexOf("http://www.themoviedb.org/movie/") == 0)
                 {
                     // Browsing starts at index 0, so there is nothing before it yet.
+                    CurrentCoverIndex = 0;
                     Button_PrevImage.IsEnabled = false;
+                    Button_NextImage.IsEnabled = true;
                     Button_NextImage.Visibility = System.Windows.Visibility.Visible;
                     Button_PrevImage.Visibility = System.Windows.Visibility.Visible;
                 }
@@ -132,7 +134,12 @@ namespace MovieDB
                 // fetching it again.
                 CoverImages[CurrentCover] = src;
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A cover that cannot be shown is not carried over from the previous entry.
+                this.MovieCover.Source = null;
+                CurrentCover = "";
+            }
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)

@@ -60,14 +60,20 @@ namespace MovieDB
             {
                 MovieInfoSubtitled.IsChecked = true;
             }
+            else
+            {
+                MovieInfoSubtitled.IsChecked = false;
+            }
 
             // The location is only clickable when it names an existing file; other text stays
-            // plain and no handler is attached.
+            // plain and no handler is attached. The handler is detached first, so a page loaded
+            // again still opens the file once a click.
             if (File.Exists(movie.Location))
             {
                 MovieInfoLocation.Foreground = new SolidColorBrush(Colors.Blue);
                 MovieInfoLocation.Cursor = Cursors.Hand;
-                MovieInfoLocation.MouseDown += (object obj, MouseButtonEventArgs ev) => { Process.Start(movie.Location); };
+                MovieInfoLocation.MouseDown -= MovieInfoLocation_MouseDown;
+                MovieInfoLocation.MouseDown += MovieInfoLocation_MouseDown;
             }
 
             // Any failure building the cover, such as a missing file or a null CoverImage, is
@@ -105,6 +111,11 @@ namespace MovieDB
         private void MovieInfoUrl_MouseDown(object sender, MouseButtonEventArgs e)
         {
             Process.Start(movie.ImdbUrl);
+        }
+
+        private void MovieInfoLocation_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start(movie.Location);
         }
 
         private void button3_Click(object sender, RoutedEventArgs e)

@@ -21,7 +21,7 @@ namespace MovieDB
                 builder.Append(item.ToString());
                 builder.Append(", ");
             }
-            if (builder.Length > 2)
+            if (builder.Length >= 2)
                 builder.Remove(builder.Length - 2, 2);
             return builder.ToString();
         }

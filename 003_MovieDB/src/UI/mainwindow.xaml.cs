@@ -289,13 +289,12 @@ namespace MovieDB.UI
             MovieInfo_Location.Text = m.Location;
             try
             {
-                // If the cover fails to load, the error is ignored and the cover image is not
-                // changed here.
+                // If the cover fails to load, the error is ignored and the cover box is emptied.
                 MovieInfo_Cover.Source = MovieDatabase.GetInstance().GetCoverImage(m);
             }
             catch
             {
-
+                MovieInfo_Cover.Source = null;
             } 
         }
 
