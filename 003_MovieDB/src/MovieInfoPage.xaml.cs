@@ -56,14 +56,7 @@ namespace MovieDB
             MovieInfoSynopsis.Text = movie.Synopsis;
             MovieInfoUrl.Text = movie.ImdbUrl;
 
-            if(movie.IsSubtitled)
-            {
-                MovieInfoSubtitled.IsChecked = true;
-            }
-            else
-            {
-                MovieInfoSubtitled.IsChecked = false;
-            }
+            MovieInfoSubtitled.IsChecked = movie.IsSubtitled;
 
             // The location is only clickable when it names an existing file; other text stays
             // plain and no handler is attached. The handler is detached first, so a page loaded

@@ -104,6 +104,15 @@ namespace MBBackup.Sync
         }
 
         /// <summary>
+        /// Folder names match exactly, ignoring case, against the caller's list and the built-in
+        /// one.
+        /// </summary>
+        private bool IgnoreFolder(string folderName, string[] ignoreSubfolderNames)
+        {
+            return ignoreSubfolderNames.Contains(folderName, StringComparer.OrdinalIgnoreCase) || IgnoreFolders.ContainsKey(folderName);
+        }
+
+        /// <summary>
         /// True when a folder above the entry, in its path relative to the root, is ignored by
         /// name, so nothing inside an ignored new folder is copied.
         /// </summary>
@@ -111,7 +120,7 @@ namespace MBBackup.Sync
         {
             var names = relativePath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
 
-            return names.Take(names.Length - 1).Any(name => ignoreSubfolderNames.Contains(name, StringComparer.OrdinalIgnoreCase) || IgnoreFolders.ContainsKey(name));
+            return names.Take(names.Length - 1).Any(name => IgnoreFolder(name, ignoreSubfolderNames));
         }
 
         /// <summary>
@@ -285,7 +294,7 @@ namespace MBBackup.Sync
 
             foreach (var sourceDirectory in files)
             {
-                if (sourceDirectory.IsDirectory && !ignoreSubfolderNames.Contains(sourceDirectory.Name, StringComparer.OrdinalIgnoreCase) && !IgnoreFolders.ContainsKey(sourceDirectory.Name))
+                if (sourceDirectory.IsDirectory && !IgnoreFolder(sourceDirectory.Name, ignoreSubfolderNames))
                 {
                    CopyAll(sourceDirectory.FullName, Path.Combine(target, sourceDirectory.Name), ignoreFileNames, ignoreSubfolderNames, throwExceptions);
                 }
