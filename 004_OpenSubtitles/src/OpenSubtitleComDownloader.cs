@@ -489,7 +489,7 @@ namespace OpenSubtitles
             var query = new OpenSubtitlesQuery();
             foreach (var i in queries)
             {
-                query.languages = i.SubLangaugeId;
+                query.languages = i.SubLanguageId;
                 // The hash is sent only together with a positive file size, so an unreadable or
                 // empty file sends no hash.
                 if (!string.IsNullOrWhiteSpace(i.MovieHash) && i.MovieByteSize > 0)
@@ -936,14 +936,14 @@ namespace OpenSubtitles
         {
             public OpenSubtitleQuery(string subLanguageId)
             {
-                SubLangaugeId = subLanguageId;
+                SubLanguageId = subLanguageId;
             }
 
             public string Filename { get; set; }
             public string Episode { get; set; }
             public string Season { get; set; }
             public string Query { get; set; }
-            public string SubLangaugeId { get; set; }
+            public string SubLanguageId { get; set; }
             public string MovieHash { get; set; }
             public long MovieByteSize { get; set; }
             public string ImdbId { get; set; }
