@@ -142,7 +142,7 @@ namespace OpenSubtitles
         {
             var dict = new Dictionary<string, string>
             {
-                { "file_id", id.ToString() }
+                { "file_id", id }
             };
 
             var requestOptions = CreateHttpRequestOptions(ENDPOINT_DOWNLOAD, dict, false, cancellationToken);
@@ -150,7 +150,7 @@ namespace OpenSubtitles
             using var response = await GetResponse(requestOptions, "POST").ConfigureAwait(false);
             using var stream = response.Content;
             var downloadResult = _json.DeserializeFromStream<OpenSubtitlesDownloadResult>(stream);
-            var post = new HttpRequestOptions {
+            var linkRequest = new HttpRequestOptions {
                 CancellationToken = cancellationToken,
                 Url = downloadResult.link,
                 UserAgent = _userAgent
@@ -158,8 +158,8 @@ namespace OpenSubtitles
             
             // The link returned by the service is fetched without the Api-Key or Authorization
             // headers and without throttling. Only the user agent is sent.
-            using var response2 = await _httpClient.GetResponse(post).ConfigureAwait(false);
-            using var reader = new StreamReader(response2.Content);
+            using var linkResponse = await _httpClient.GetResponse(linkRequest).ConfigureAwait(false);
+            using var reader = new StreamReader(linkResponse.Content);
             // The content is read as text and re-encoded as UTF-8 by the caller, whatever encoding
             // the service delivered.
             return reader.ReadToEnd();
