@@ -56,7 +56,7 @@ namespace OpenSubtitles
         protected ILocalizationManager _localizationManager;
 
         private OpenSubtitlesLanguage[] _openSubtitlesLanguages;
-        private string baseUrl = "https://api.opensubtitles.com/api/v1";
+        private string baseUrl = DefaultBaseUrl;
         private const string ENDPOINT_LOGIN = "login";
         private const string ENDPOINT_SUBTITLE_SEARCH = "subtitles";
         private const string ENDPOINT_DOWNLOAD = "download";
@@ -225,8 +225,8 @@ namespace OpenSubtitles
             return isPremiere;
         }
         /// <summary>
-        /// Only values with the "h:" prefix are decrypted. The two characters removed by
-        /// Substring(2) are that prefix. Anything else, including null, yields an empty password.
+        /// Only values with the "h:" prefix are decrypted, and the prefix is removed first. Anything
+        /// else, including null, yields an empty password.
         /// </summary>
         protected string DecryptPassword(string password)
         {
@@ -236,7 +236,7 @@ namespace OpenSubtitles
                 return string.Empty;
             }
 
-            return _encryption.DecryptString(password.Substring(2));
+            return _encryption.DecryptString(password.Substring(PasswordHashPrefix.Length));
         }
 
         protected bool HasConfiguredLogin(OpenSubtitleOptions options)
@@ -700,7 +700,7 @@ namespace OpenSubtitles
                     case HttpStatusCode.NotAcceptable:
                         ProcessErrorBody(body);
                         break;
-                    case (HttpStatusCode)429:
+                    case HttpStatusCode.TooManyRequests:
                         return new RateLimitExceededException("Allowable request per timeframe was reached.");
                 }
             }
