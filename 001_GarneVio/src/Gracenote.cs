@@ -713,7 +713,7 @@ namespace GarneVio
         public string eventTitle { get; set; }
     }
 
-    public class GracenoteProgramPreferredImage2
+    public class GracenoteProgramStationPreferredImage
     {
         public int width { get; set; }
         public int height { get; set; }
@@ -729,7 +729,7 @@ namespace GarneVio
         public string affiliateCallSign { get; set; }
         public string affiliateId { get; set; }
         public string channel { get; set; }
-        public GracenoteProgramPreferredImage2 preferredImage { get; set; }
+        public GracenoteProgramStationPreferredImage preferredImage { get; set; }
     }
 
     public class GracenoteProgram
