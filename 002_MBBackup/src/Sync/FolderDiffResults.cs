@@ -11,12 +11,12 @@ namespace MBBackup.Sync
     public class FolderDiffResults
     {
         /// <summary>
-        /// Files that exist on service 1 but not on service 2
+        /// Files that exist on the left but not on the right
         /// </summary>
         public List<Tuple<string, FileSystemMetadata>> LeftOnlyFiles { get; private set; }
 
         /// <summary>
-        /// Folders that exist on service 1 but not on service 2
+        /// Folders that exist on the left but not on the right
         /// </summary>
         public List<Tuple<string, FileSystemMetadata>> LeftOnlyFolders { get; private set; }
 
@@ -26,12 +26,12 @@ namespace MBBackup.Sync
         public List<Tuple<FileSystemMetadata, FileSystemMetadata>> ChangedFiles { get; private set; }
 
         /// <summary>
-        /// Files that are located on service 2 but not service 1
+        /// Files that exist on the right but not on the left
         /// </summary>
         public List<FileSystemMetadata> RightOnlyFiles { get; private set; }
 
         /// <summary>
-        /// Folders that are located on service 2 but not service 1
+        /// Folders that exist on the right but not on the left
         /// </summary>
         public List<FileSystemMetadata> RightOnlyFolders { get; private set; }
 
