@@ -1,4 +1,3 @@
-using MBBackup.Configuration;
 using System.Threading;
 
 namespace MBBackup
@@ -6,14 +5,16 @@ namespace MBBackup
     public partial class ServerEntryPoint
     {
         /// <summary>
-        /// Copies the .db files that lie directly in the server's data folder into the backup's
-        /// data folder, deleting nothing: the mirror of what OnAppHostDisposed copies back.
+        /// Copies the .db files that lie directly in one data folder into another, deleting
+        /// nothing: the backup copies the server's databases out, and OnAppHostDisposed copies the
+        /// restored backup's back. Both exclude lists are empty, and the ".db" list limits the sync
+        /// to database files.
         /// </summary>
-        private void BackupExtraDatabases(PluginConfiguration configuration, string backupFolder, Sync.Sync sync, CancellationToken cancellationToken)
+        private static void SyncDatabaseFiles(Sync.Sync sync, string source, string destination, CancellationToken cancellationToken)
         {
             sync.SyncDirectories(
-                ApplicationPaths.DataPath,
-                System.IO.Path.Combine(backupFolder, "data"),
+                source,
+                destination,
                 false,
                 new string[] { },
                 new string[] { },

@@ -237,7 +237,7 @@ namespace MBBackup
             // later copies the .db files back out of this same folder.
             ApplicationHost.BackupDatabases(System.IO.Path.Combine(backupFolder, "data"));
 
-            BackupExtraDatabases(configuration, backupFolder, sync, cancellationToken);
+            SyncDatabaseFiles(sync, appPaths.DataPath, System.IO.Path.Combine(backupFolder, "data"), cancellationToken);
 
             // A category that is turned off has its earlier copy deleted, so the backup folder
             // always matches the current settings and never holds stale data.
@@ -597,17 +597,7 @@ namespace MBBackup
 
             var sync = new Sync.Sync(FileSystem, _logger, LogSeverity.Info);
 
-            // Both exclude lists are empty, and the ".db" list limits the sync to database files.
-            sync.SyncDirectories(
-                System.IO.Path.Combine(_restoredBackupFolder, "data"),
-                dataDirectory,
-                false,
-                new string[] { }, 
-                new string[] { }, 
-                new string[] { ".db" }, 
-                false,
-                false,
-                CancellationToken.None);
+            SyncDatabaseFiles(sync, System.IO.Path.Combine(_restoredBackupFolder, "data"), dataDirectory, CancellationToken.None);
         }
 
         /// <summary>
